@@ -41,7 +41,9 @@ namespace Hydro.CodeProvider
             // The slot index is taken before Add_code appends, so it equals the {1} number that
             // names this entry's TMethod in the combined class.
             FunctionIndex = me_temp.Count;
-            CharpCode = TreatHead(CharpCode);
+            string body = TreatHead(CharpCode);
+            me_temp.heads.AddRange(CharpCode.Substring(0, CharpCode.Length - body.Length).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+            CharpCode = body;
             me_temp.Add_code(CharpCode, tempCode,DisplayName);
             isInit = true;
         }
@@ -53,7 +55,7 @@ namespace Hydro.CodeProvider
         public static object CompileTotalInstance(EvalTemplate me_temp)
         {
             string totalCode = me_temp.Get_code();
-            Eval eval = new Eval(totalCode);
+            Eval eval = new Eval(string.Join("\n", me_temp.heads.Distinct()) + totalCode);
             if (!eval.isInit)
             {
                 return eval.errString;
@@ -77,7 +79,7 @@ namespace Hydro.CodeProvider
         public Eval(string code)
         {
             tempCode = null;
-            this.code = code;
+            this.code = TreatHead(code);
             this.tmp = getInstance(true);
             if (this.tmp is string)
             {
@@ -132,9 +134,9 @@ namespace Hydro.CodeProvider
                 // line stops the scan, so later imports stay in the body and get compiled as code.
                 if (t.ToLower().IndexOf("import") == 0)
                 {
-                    // The import name is lower-cased before being joined to GlobalPath.configPath,
-                    // so the referenced file path always arrives in lower case.
-                    string hlib = t.ToLower().Replace("import", "").Trim().Trim(';');  
+                    // The keyword matches in any case; the name keeps its own, since the file
+                    // system may tell the cases apart.
+                    string hlib = t.Substring("import".Length).Trim().Trim(';');  
                     defaultRefs.Add(GlobalPath.configPath+hlib);
                     // Cuts the consumed header line plus its newline off the front; Math.Min keeps
                     // the final line, which has no trailing newline, from overrunning the string.
@@ -169,6 +171,7 @@ namespace Hydro.CodeProvider
             System.CodeDom.Compiler.CompilerParameters cp = new CompilerParameters();
             defaultRefs.ForEach((refs) => cp.ReferencedAssemblies.Add(refs)); 
             System.Text.StringBuilder code = new System.Text.StringBuilder();
+            usings.ForEach((u) => code.AppendLine(u));
             if(tempCode!=null)
             {
                 // Every "{0}" in the template receives the user code, so a template with more than

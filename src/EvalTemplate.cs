@@ -38,6 +38,7 @@ namespace Hydro.CodeProvider
         }
 
         private List<string> codes_Total = new List<string>();
+        internal List<string> heads = new List<string>();
  
         public EvalTemplate()
         {
@@ -82,6 +83,7 @@ namespace Hydro.CodeProvider
         public void Clear()
         {
             codes_Total.Clear();
+            heads.Clear();
         }
 
         /// <summary>

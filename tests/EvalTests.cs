@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Numerics;
 using System.Text.RegularExpressions;
 using Hydro.CodeProvider;
 using Hydro.CommonBase;
@@ -31,6 +33,40 @@ namespace CoustomEval
             var eval = new Eval("return paramArray[0] + patternArray[0][1];", EvalTemplate.TempCode_express);
             Assert.True(eval.isInit, eval.errString);
             Assert.Equal(3.5, eval.getResult(new List<double> { 1.5 }, new List<double[]> { new double[] { 0, 2 } }));
+        }
+
+        private const string HeaderLines = "import System.Numerics.dll\nusing System.Text.RegularExpressions;\nusing System.Numerics;\n";
+        private const string HeaderBody = "return Regex.IsMatch(\"a1\", \"[0-9]\") ? (double)BigInteger.Pow(2, 10) : 0;";
+
+        private static void CopyNumericsToConfig()
+        {
+            Directory.CreateDirectory(GlobalPath.configPath);
+            File.Copy(typeof(BigInteger).Assembly.Location, GlobalPath.configPath + "System.Numerics.dll", true);
+        }
+
+        [Fact]
+        public void HeaderLines_ReachTheCompile()
+        {
+            CopyNumericsToConfig();
+            var eval = new Eval(HeaderLines + HeaderBody, EvalTemplate.TempCode_express);
+            Assert.True(eval.isInit, eval.errString);
+            Assert.Equal(1024.0, eval.getResult(new List<double>()));
+            var missing = new Eval("import Missing.dll\nreturn 1;", EvalTemplate.TempCode_express);
+            Assert.False(missing.isInit);
+            Assert.Contains(GlobalPath.configPath + "Missing.dll", missing.errString);
+        }
+
+        [Fact]
+        public void HeaderLines_ReachTheBatchCompile()
+        {
+            CopyNumericsToConfig();
+            var template = new EvalTemplate();
+            var first = new Eval(HeaderLines + HeaderBody, EvalTemplate.TempCode_expressCommon, template, "a");
+            var second = new Eval(HeaderLines + "return 1;", EvalTemplate.TempCode_expressCommon, template, "b");
+            var result = Assert.IsType<EvalResult>(Eval.CompileTotalInstance(template));
+            first.SetTmp(result.obj);
+            first.SetMethodInfo(result.infos);
+            Assert.Equal(1024.0, first.getResult(new List<double>()));
         }
 
         [Fact]
