@@ -55,7 +55,7 @@ namespace Hydro.CodeProvider
         public static object CompileTotalInstance(EvalTemplate me_temp)
         {
             string totalCode = me_temp.Get_code();
-            Eval eval = new Eval(string.Join("\n", me_temp.heads.Distinct()) + totalCode);
+            Eval eval = new Eval(string.Join("\n", me_temp.heads) + totalCode);
             if (!eval.isInit)
             {
                 return eval.errString;
@@ -185,7 +185,7 @@ namespace Hydro.CodeProvider
             cp.CompilerOptions = "/t:library /platform:anycpu /optimize+";
             cp.GenerateInMemory = true; 
             CompilerResults cr = icc.CompileAssemblyFromSource(cp, code.ToString());      
-            if (cr.Errors.Count > 0)
+            if (cr.Errors.HasErrors)
             {
                 string xxx = "";
                 foreach (var error in cr.Errors)

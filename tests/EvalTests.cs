@@ -28,9 +28,9 @@ namespace CoustomEval
         }
 
         [Fact]
-        public void Formula_ReturnsTheValueOfItsCode()
+        public void Formula_ReturnsTheValueOfItsCode_EvenWithAWarning()
         {
-            var eval = new Eval("return paramArray[0] + patternArray[0][1];", EvalTemplate.TempCode_express);
+            var eval = new Eval("double unused = 1;\nreturn paramArray[0] + patternArray[0][1];", EvalTemplate.TempCode_express);
             Assert.True(eval.isInit, eval.errString);
             Assert.Equal(3.5, eval.getResult(new List<double> { 1.5 }, new List<double[]> { new double[] { 0, 2 } }));
         }
