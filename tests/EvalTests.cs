@@ -62,7 +62,7 @@ namespace CoustomEval
             CopyNumericsToConfig();
             var template = new EvalTemplate();
             var first = new Eval(HeaderLines + HeaderBody, EvalTemplate.TempCode_expressCommon, template, "a");
-            var second = new Eval(HeaderLines + "return 1;", EvalTemplate.TempCode_expressCommon, template, "b");
+            new Eval(HeaderLines + "return 1;", EvalTemplate.TempCode_expressCommon, template, "b");
             var result = Assert.IsType<EvalResult>(Eval.CompileTotalInstance(template));
             first.SetTmp(result.obj);
             first.SetMethodInfo(result.infos);
