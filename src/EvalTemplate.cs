@@ -47,8 +47,8 @@ namespace Hydro.CodeProvider
         public void Add_code(string code,string TempCode,string DisplayName)
         {    
             // {0} takes the body, {1} the running index used in the TMethod name, and {2} an XML
-            // summary built from DisplayName.
-            string code_Total = TempCode.Replace("{0}", code).Replace("{1}", codes_Total.Count.ToString()).Replace("{2}", "        /// <summary>        \r\n        /// "+ DisplayName + "        \r\n        /// </summary>");
+            // summary built from DisplayName; the body goes in last, so its own "{1}" and "{2}" stay.
+            string code_Total = TempCode.Replace("{1}", codes_Total.Count.ToString()).Replace("{2}", "        /// <summary>        \r\n        /// "+ DisplayName + "        \r\n        /// </summary>").Replace("{0}", code);
             string[] lines = code_Total.Replace("\r\n","\n").Split('\n');
 
             // This pattern is built but never used in the loop.
