@@ -162,48 +162,46 @@ namespace Hydro.CodeProvider
         /// </summary>
         private object getInstance(bool isCommon)
         {    
-            Dictionary<string, string> ddd = new Dictionary<string, string>();
-            ddd["CompilerVersion"] = "v4.0"; 
+            Dictionary<string, string> providerOptions = new Dictionary<string, string>();
+            providerOptions["CompilerVersion"] = "v4.0"; 
 
 
-            CodeDomProvider c = CodeDomProvider.CreateProvider("CSharp", ddd);  
-            ICodeCompiler icc = c.CreateCompiler();
-            System.CodeDom.Compiler.CompilerParameters cp = new CompilerParameters();
-            defaultRefs.ForEach((refs) => cp.ReferencedAssemblies.Add(refs)); 
-            System.Text.StringBuilder code = new System.Text.StringBuilder();
-            usings.ForEach((u) => code.AppendLine(u));
+            CodeDomProvider provider = CodeDomProvider.CreateProvider("CSharp", providerOptions);  
+            ICodeCompiler compiler = provider.CreateCompiler();
+            CompilerParameters cp = new CompilerParameters();
+            defaultRefs.ForEach((reference) => cp.ReferencedAssemblies.Add(reference)); 
+            System.Text.StringBuilder source = new System.Text.StringBuilder();
+            usings.ForEach((u) => source.AppendLine(u));
             if(tempCode!=null)
             {
                 // Every "{0}" in the template receives the user code, so a template with more than
                 // one "{0}" gets the code inserted more than once.
-                code.Append(tempCode.Replace("{0}", this.code));  
+                source.Append(tempCode.Replace("{0}", this.code));  
             }
             else
             {  
-                code.Append(this.code);       
+                source.Append(this.code);       
             } 
             cp.CompilerOptions = "/t:library /platform:anycpu /optimize+";
             cp.GenerateInMemory = true; 
-            CompilerResults cr = icc.CompileAssemblyFromSource(cp, code.ToString());      
+            CompilerResults cr = compiler.CompileAssemblyFromSource(cp, source.ToString());      
             if (cr.Errors.HasErrors)
             {
-                string xxx = "";
+                string errors = "";
                 foreach (var error in cr.Errors)
                 { 
-                    xxx += error.ToString() + "\r\n";
+                    errors += error.ToString() + "\r\n";
                 }
                 // The error list and the full generated source are joined by "<=====>" so a caller
                 // can split the message from the code it came from.
-                return string.Format("{0}<=====>{1}", xxx, code); 
+                return string.Format("{0}<=====>{1}", errors, source); 
             }
             else
             {
-                System.Reflection.Assembly objAss = cr.CompiledAssembly;
+                Assembly assembly = cr.CompiledAssembly;
                 // All templates declare CoustomEval.myLib, and the compiled object is created by
                 // that full name.
-                object o = objAss.CreateInstance("CoustomEval.myLib");
-                var tempList = cr.TempFiles;
-                return o;         
+                return assembly.CreateInstance("CoustomEval.myLib");
             }
         }
 
