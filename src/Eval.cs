@@ -136,16 +136,15 @@ namespace Hydro.CodeProvider
                 {
                     // The keyword matches in any case; the name keeps its own, since the file
                     // system may tell the cases apart.
-                    string hlib = t.Substring("import".Length).Trim().Trim(';');  
-                    defaultRefs.Add(GlobalPath.configPath+hlib);
+                    string libName = t.Substring("import".Length).Trim().Trim(';');  
+                    defaultRefs.Add(GlobalPath.configPath+libName);
                     // Cuts the consumed header line plus its newline off the front; Math.Min keeps
                     // the final line, which has no trailing newline, from overrunning the string.
                     CharpCode=CharpCode.Substring(Math.Min(s.Length + 1, CharpCode.Length));
                 } 
                 else if(t.ToLower().IndexOf("using") == 0)
                 {
-                    string hlib = t; 
-                    usings.Add(hlib);
+                    usings.Add(t);
                     CharpCode=CharpCode.Substring(Math.Min(s.Length + 1, CharpCode.Length));
                 }
                 else
@@ -265,11 +264,11 @@ namespace Hydro.CodeProvider
         public string checkMethod()
         {
             Random r = new Random();
-            List<double> tt = new List<double>();
-            for (int i = 0; i < paramNum; i++) tt.Add(r.NextDouble());
+            List<double> values = new List<double>();
+            for (int i = 0; i < paramNum; i++) values.Add(r.NextDouble());
             try
             {
-                object obj = (mi.Invoke(tmp, new object[] { tt.ToArray() }));
+                object obj = (mi.Invoke(tmp, new object[] { values.ToArray() }));
                 if ((obj is double) == false) return "函数值的返回类型错误";
             }
             catch (Exception e)
