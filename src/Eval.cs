@@ -89,7 +89,7 @@ namespace Hydro.CodeProvider
             else
             {
                 isInit = true;
-            };
+            }
         }
         public void SetTmp(Object tmp)
         {
