@@ -9,23 +9,23 @@ namespace Hydro.CodeProvider
     {
         public static Regex GetMyFuncRegex(string funcName)
         {
-            string funcName1 = EvalTemplate.get转义String(funcName);
+            string escapedName = get转义String(funcName);
             // Matches {name}, {|name|} and {name[n]}; the name is escaped so that regex
             // metacharacters in variable names match literally.
-            return new Regex(@"(\{\|?)(" + funcName1 + @")(\[[0-9]+\]|)(\|?\})"); 
+            return new Regex(@"(\{\|?)(" + escapedName + @")(\[[0-9]+\]|)(\|?\})"); 
         }
 
         public static string get转义String(string funcName)
         {
-            string funcName1 = funcName;
+            string escaped = funcName;
             string need_char = @"\*.?+$^[](){}|/";
             for (int i = 0; i < need_char.Length; i++)
             {
                 // Backslash comes first in need_char, so existing backslashes are doubled before
                 // the other escapes add new ones.
-                funcName1 = funcName1.Replace(need_char[i].ToString(), @"\" + need_char[i].ToString());
+                escaped = escaped.Replace(need_char[i].ToString(), @"\" + need_char[i].ToString());
             }
-            return funcName1;
+            return escaped;
         }
       
 
@@ -50,9 +50,6 @@ namespace Hydro.CodeProvider
             // summary built from DisplayName; the body goes in last, so its own "{1}" and "{2}" stay.
             string code_Total = TempCode.Replace("{1}", codes_Total.Count.ToString()).Replace("{2}", "        /// <summary>        \r\n        /// "+ DisplayName + "        \r\n        /// </summary>").Replace("{0}", code);
             string[] lines = code_Total.Replace("\r\n","\n").Split('\n');
-
-            // This pattern is built but never used in the loop.
-            Regex reg = new Regex(@"\s*(public\s+|private\s+)?\w+\s+\w+\(");
             // Starts at line 6 on the assumption that the header ahead of the body, including the
             // summary and signature, fills lines 0 to 5. A "====}" line closes the method early,
             // and the template's own closing line is then blanked. Every line before it is
