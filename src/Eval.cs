@@ -216,7 +216,7 @@ namespace Hydro.CodeProvider
                return re;
                
            }
-           catch (Exception e)
+           catch (Exception)
            {
 
                throw new Exception("表达式错误");
